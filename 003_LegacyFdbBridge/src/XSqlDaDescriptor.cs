@@ -4,13 +4,18 @@ using System.Runtime.InteropServices;
 namespace LegacyFdbBridge
 {
     /// <summary>
-    /// Owns one unmanaged block: a 20-byte header followed by fixed 152-byte variable slots.
+    /// Owns one unmanaged block laid out as the Firebird client's XSQLDA for the running bitness:
+    /// a 20-byte header followed by 152-byte variable slots, or in 64-bit a header padded to 24
+    /// bytes followed by 160-byte slots.
     /// Dispose frees the block and any data and indicator buffers found in its slots.
     /// </summary>
     internal sealed unsafe class XSqlDaDescriptor : IDisposable
     {
-        private const int HeaderSize = 20;
-        private const int VarSize = 152;
+        private static readonly int HeaderSize = IntPtr.Size == 8 ? 24 : 20;
+        private static readonly int VarSize = IntPtr.Size == 8 ? 160 : 152;
+        // The two pointers are 8 bytes in 64-bit, so every name length and name sits 8 bytes
+        // further on than in 32-bit.
+        private static readonly int NameShift = 2 * IntPtr.Size - 8;
 
         private readonly int _varCount;
         private readonly int _varSize;
@@ -28,12 +33,13 @@ namespace LegacyFdbBridge
         {
             // Zero or negative counts still get one slot, so the block is never header-only.
             int normalized = Math.Max(1, varCount);
-            // For example, 3 vars take 20 + 3 * 152 = 476 bytes, and 0 vars take 20 + 152 = 172
-            // bytes.
+            // For example, in 32-bit 3 vars take 20 + 3 * 152 = 476 bytes, and 0 vars take
+            // 20 + 152 = 172 bytes; in 64-bit 3 vars take 24 + 3 * 160 = 504 bytes.
             int totalSize = HeaderSize + normalized * VarSize;
-            // AllocHGlobal does not zero memory, so the slots hold leftover bytes until WriteVar
-            // fills them.
+            // AllocHGlobal does not zero memory, so the block is cleared: a slot that WriteVar
+            // never filled then holds no pointers for Dispose to free.
             IntPtr ptr = Marshal.AllocHGlobal(totalSize);
+            new Span<byte>((void*)ptr, totalSize).Clear();
 
             XSqlDaHeader header = new XSqlDaHeader();
             header.version = 1;
@@ -69,7 +75,7 @@ namespace LegacyFdbBridge
         public XSqlVar ReadVar(int index)
         {
             // Slots are laid out back to back after the header. For example, slot 2 starts at 20 +
-            // 2 * 152 = 324.
+            // 2 * 152 = 324 in 32-bit, and at 24 + 2 * 160 = 344 in 64-bit.
             int offset = HeaderSize + index * _varSize;
             IntPtr varPtr = IntPtr.Add(Pointer, offset);
 
@@ -84,29 +90,29 @@ namespace LegacyFdbBridge
             value.sqlind = ReadIntPtr(varPtr, 8 + IntPtr.Size);
             // Stored lengths are clamped to 0..32 so name readers never go past the 32-byte
             // arrays.
-            value.sqlname_length = ReadLength(varPtr, 16);
-            value.relname_length = ReadLength(varPtr, 50);
-            value.ownname_length = ReadLength(varPtr, 84);
-            value.aliasname_length = ReadLength(varPtr, 118);
+            value.sqlname_length = ReadLength(varPtr, 16 + NameShift);
+            value.relname_length = ReadLength(varPtr, 50 + NameShift);
+            value.ownname_length = ReadLength(varPtr, 84 + NameShift);
+            value.aliasname_length = ReadLength(varPtr, 118 + NameShift);
 
             for (int i = 0; i < 32; i++)
             {
-                value.sqlname[i] = Marshal.ReadByte(varPtr, 18 + i);
+                value.sqlname[i] = Marshal.ReadByte(varPtr, 18 + NameShift + i);
             }
 
             for (int i = 0; i < 32; i++)
             {
-                value.relname[i] = Marshal.ReadByte(varPtr, 52 + i);
+                value.relname[i] = Marshal.ReadByte(varPtr, 52 + NameShift + i);
             }
 
             for (int i = 0; i < 32; i++)
             {
-                value.ownname[i] = Marshal.ReadByte(varPtr, 86 + i);
+                value.ownname[i] = Marshal.ReadByte(varPtr, 86 + NameShift + i);
             }
 
             for (int i = 0; i < 32; i++)
             {
-                value.aliasname[i] = Marshal.ReadByte(varPtr, 120 + i);
+                value.aliasname[i] = Marshal.ReadByte(varPtr, 120 + NameShift + i);
             }
 
             return value;
@@ -126,29 +132,29 @@ namespace LegacyFdbBridge
             Marshal.WriteInt16(varPtr, 6, value.sqllen);
             WriteIntPtr(varPtr, 8, value.sqldata);
             WriteIntPtr(varPtr, 8 + IntPtr.Size, value.sqlind);
-            Marshal.WriteInt16(varPtr, 16, value.sqlname_length);
-            Marshal.WriteInt16(varPtr, 50, value.relname_length);
-            Marshal.WriteInt16(varPtr, 84, value.ownname_length);
-            Marshal.WriteInt16(varPtr, 118, value.aliasname_length);
+            Marshal.WriteInt16(varPtr, 16 + NameShift, value.sqlname_length);
+            Marshal.WriteInt16(varPtr, 50 + NameShift, value.relname_length);
+            Marshal.WriteInt16(varPtr, 84 + NameShift, value.ownname_length);
+            Marshal.WriteInt16(varPtr, 118 + NameShift, value.aliasname_length);
 
             for (int i = 0; i < 32; i++)
             {
-                Marshal.WriteByte(varPtr, 18 + i, value.sqlname[i]);
+                Marshal.WriteByte(varPtr, 18 + NameShift + i, value.sqlname[i]);
             }
 
             for (int i = 0; i < 32; i++)
             {
-                Marshal.WriteByte(varPtr, 52 + i, value.relname[i]);
+                Marshal.WriteByte(varPtr, 52 + NameShift + i, value.relname[i]);
             }
 
             for (int i = 0; i < 32; i++)
             {
-                Marshal.WriteByte(varPtr, 86 + i, value.ownname[i]);
+                Marshal.WriteByte(varPtr, 86 + NameShift + i, value.ownname[i]);
             }
 
             for (int i = 0; i < 32; i++)
             {
-                Marshal.WriteByte(varPtr, 120 + i, value.aliasname[i]);
+                Marshal.WriteByte(varPtr, 120 + NameShift + i, value.aliasname[i]);
             }
         }
 

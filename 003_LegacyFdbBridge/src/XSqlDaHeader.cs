@@ -3,7 +3,8 @@ using System.Runtime.InteropServices;
 namespace LegacyFdbBridge
 {
     /// <summary>
-    /// The 20-byte header layout must match HeaderSize in XSqlDaDescriptor.
+    /// The 20-byte header. HeaderSize in XSqlDaDescriptor is 20 in 32-bit and 24 in 64-bit,
+    /// where the slot array that follows is 8-aligned.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 20)]
     internal unsafe struct XSqlDaHeader

@@ -4,9 +4,11 @@ using System.Runtime.InteropServices;
 namespace LegacyFdbBridge
 {
     /// <summary>
-    /// The 152-byte layout must match VarSize and the offsets used in XSqlDaDescriptor.
+    /// The offsets are the 64-bit client's 160-byte layout, the widest, so no field overlaps
+    /// another in either bitness. XSqlDaDescriptor copies the fields one by one at the running
+    /// bitness's offsets, never this struct as a whole.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit, Size = 152)]
+    [StructLayout(LayoutKind.Explicit, Size = 160)]
     internal unsafe struct XSqlVar
     {
         [FieldOffset(0)]
@@ -24,31 +26,31 @@ namespace LegacyFdbBridge
         [FieldOffset(8)]
         public IntPtr sqldata;
 
-        [FieldOffset(12)]
+        [FieldOffset(16)]
         public IntPtr sqlind;
 
-        [FieldOffset(16)]
+        [FieldOffset(24)]
         public short sqlname_length;
 
-        [FieldOffset(18)]
+        [FieldOffset(26)]
         public fixed byte sqlname[32];
 
-        [FieldOffset(50)]
+        [FieldOffset(58)]
         public short relname_length;
 
-        [FieldOffset(52)]
+        [FieldOffset(60)]
         public fixed byte relname[32];
 
-        [FieldOffset(84)]
+        [FieldOffset(92)]
         public short ownname_length;
 
-        [FieldOffset(86)]
+        [FieldOffset(94)]
         public fixed byte ownname[32];
 
-        [FieldOffset(118)]
+        [FieldOffset(126)]
         public short aliasname_length;
 
-        [FieldOffset(120)]
+        [FieldOffset(128)]
         public fixed byte aliasname[32];
 
         /// <summary>
