@@ -9,7 +9,8 @@ public static class FbMini {
   static extern int isc_sqlcode(int[] sv);
   public static int Main(string[] args) {
     byte[] fileName = System.Text.Encoding.ASCII.GetBytes(args[0] + "\0");
-    int[] sv = new int[20];
+    // The status vector is 20 ISC_STATUS, which the client makes pointer-sized.
+    int[] sv = new int[20 * IntPtr.Size / sizeof(int)];
     IntPtr db = IntPtr.Zero;
     Console.Error.WriteLine("start");
     // Length excludes the appended NUL terminator. An empty parameter buffer with length zero
