@@ -29,8 +29,8 @@ namespace Tests
 
             foreach (KeyValuePair<string, string> pair in environment)
             {
-                info.Environment[pair.Key] = pair.Value;
                 if (pair.Value == null) info.Environment.Remove(pair.Key);
+                else info.Environment[pair.Key] = pair.Value;
             }
 
             using (Process process = Process.Start(info))
