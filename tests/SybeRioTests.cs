@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -12,6 +14,7 @@ namespace Tests
     public class SybeRioTests
     {
         private readonly string reader = Directory.CreateTempSubdirectory("reader").FullName;
+        private string temp = Path.GetTempPath();
 
         public SybeRioTests()
         {
@@ -25,12 +28,13 @@ namespace Tests
             return SybeRioWith(reader, args);
         }
 
-        private static (int ExitCode, JsonElement Json) SybeRioWith(string readerFolder, params string[] args)
+        private (int ExitCode, JsonElement Json) SybeRioWith(string readerFolder, params string[] args)
         {
             var environment = new Dictionary<string, string>
             {
                 { "LD_LIBRARY_PATH", Path.Combine(Run.Root, "stubs") },
-                { "WM5000_READER", readerFolder }
+                { "WM5000_READER", readerFolder },
+                { "TMPDIR", temp }
             };
             var result = Run.Program("002_SybeRio", environment, args);
             string last = result.Out.Split('\n').Last(line => line.Trim().Length > 0);
@@ -65,6 +69,24 @@ namespace Tests
             Assert.Equal(2, json.GetProperty("recordsResult").GetInt32());
             Assert.Equal(new[] { "2/1", "2/2" }, json.GetProperty("callbackEvents").EnumerateArray().Select(e => e.GetProperty("total").GetInt32() + "/" + e.GetProperty("current").GetInt32()));
             Assert.Equal("", File.ReadAllText(Path.Combine(reader, "records")));
+        }
+
+        [Fact]
+        public void ReadKeepsTheRecordsWhenTheDownloadWritesNoFile()
+        {
+            Put("records", "A1\n");
+            // The copy is named by the second; folders in its place for the next minute leave the
+            // download nowhere to write.
+            temp = Directory.CreateTempSubdirectory("tmp").FullName;
+            DateTime now = DateTime.Now;
+            for (int second = 0; second < 60; second++)
+            {
+                Directory.CreateDirectory(Path.Combine(temp, "vellerix-wm5000", now.AddSeconds(second).ToString("'records-'yyyyMMdd-HHmmss'.txt'", CultureInfo.InvariantCulture)));
+            }
+
+            var (_, json) = SybeRio("read");
+            Assert.False(json.GetProperty("ok").GetBoolean());
+            Assert.Equal("A1\n", File.ReadAllText(Path.Combine(reader, "records")));
         }
 
         [Fact]

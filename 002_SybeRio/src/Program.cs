@@ -329,6 +329,7 @@ namespace SybeRio
             int clearResult = 0;
             int deviceId = -1;
             string recordsText = "";
+            bool downloaded = false;
 
             try
             {
@@ -338,6 +339,7 @@ namespace SybeRio
                 // The records are exchanged through a file, and the read-progress callback fires
                 // during this call.
                 recordsResult = GetRecords(recordsPath, 0);
+                downloaded = recordsResult >= 0 && File.Exists(recordsPath);
 
                 if (File.Exists(recordsPath))
                 {
@@ -346,9 +348,9 @@ namespace SybeRio
                     recordsText = File.ReadAllText(recordsPath, Encoding.Default);
                 }
 
-                // Records on the reader are cleared once the read step returns. This happens
-                // whether or not the file was produced, and whatever value recordsResult holds.
-                clearResult = ClearRecords();
+                // Records on the reader are cleared only once the read step has produced the file
+                // with no error code, so records that were not read stay on the reader.
+                if (downloaded) clearResult = ClearRecords();
             }
             finally
             {
@@ -366,7 +368,7 @@ namespace SybeRio
 
             return new Dictionary<string, object>
             {
-                { "ok", true },
+                { "ok", downloaded },
                 { "openResult", openResult },
                 { "verifyResult", verifyResult },
                 { "recordsResult", recordsResult },
@@ -671,7 +673,7 @@ namespace SybeRio
             return new Dictionary<string, object>
             {
                 { "ok", true },
-                { "supported", true },
+                { "supported", fingerResult != -9999 },
                 { "openResult", openResult },
                 { "fingerResult", fingerResult },
                 { "deviceId", deviceId }
