@@ -339,10 +339,10 @@ namespace SybeRio
                 // The records are exchanged through a file, and the read-progress callback fires
                 // during this call.
                 recordsResult = GetRecords(recordsPath, 0);
-                downloaded = recordsResult >= 0 && File.Exists(recordsPath);
 
                 if (File.Exists(recordsPath))
                 {
+                    downloaded = recordsResult >= 0;
                     // Encoding.Default is the system ANSI code page, so the file is decoded the
                     // way the ANSI-marshalled native side writes text.
                     recordsText = File.ReadAllText(recordsPath, Encoding.Default);
