@@ -21,7 +21,7 @@ namespace Tests
                 process.WaitForExit();
             }
 
-            var (exitCode, _, err) = Run.Program("001_part", NoEnvironment, database);
+            var (exitCode, _, err) = Run.Program("FbMini", NoEnvironment, database);
             Assert.Equal(0, exitCode);
             Assert.StartsWith("start\n", err);
             Assert.Matches(@"rc=0 sql=0 handle=[1-9]\d*\n", err);
@@ -31,7 +31,7 @@ namespace Tests
         public void ReportsTheCodesForAMissingDatabase()
         {
             string missing = Path.Combine(Directory.CreateTempSubdirectory("fbmini").FullName, "none.fdb");
-            var (exitCode, _, err) = Run.Program("001_part", NoEnvironment, missing);
+            var (exitCode, _, err) = Run.Program("FbMini", NoEnvironment, missing);
             Assert.Equal(0, exitCode);
             Assert.Contains("rc=335544344 sql=-902 handle=0", err);
         }

@@ -36,7 +36,7 @@ namespace Tests
                 { "WM5000_READER", readerFolder },
                 { "TMPDIR", temp }
             };
-            var result = Run.Program("002_SybeRio", environment, args);
+            var result = Run.Program("SybeRio", environment, args);
             string last = result.Out.Split('\n').Last(line => line.Trim().Length > 0);
             return (result.ExitCode, JsonDocument.Parse(last).RootElement);
         }
