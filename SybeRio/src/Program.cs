@@ -277,8 +277,7 @@ namespace SybeRio
         {
             try
             {
-                int r = OpenDeviceByType(devType);
-                return r;
+                return OpenDeviceByType(devType);
             }
             finally
             {
